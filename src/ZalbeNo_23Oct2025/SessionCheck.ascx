@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="SessionCheck.ascx.cs" Inherits="prjZalbeNo.SessionCheck" %>
