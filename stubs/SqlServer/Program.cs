@@ -27,6 +27,8 @@ static async Task Relay(TcpClient client, int postgresPort)
     using (client)
     using (TcpClient server = new TcpClient())
     {
+        client.NoDelay = true;
+        server.NoDelay = true;
         try
         {
             await server.ConnectAsync(IPAddress.Loopback, postgresPort);
@@ -63,8 +65,8 @@ static async Task Forward(Stream client, Stream server)
             body = RewriteText(body, Array.IndexOf(body, (byte)0) + 1);
         }
         BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(headerLength - 4), body.Length + 4);
-        await server.WriteAsync(header, 0, headerLength);
-        await server.WriteAsync(body);
+        byte[] message = [.. header.AsSpan(0, headerLength), .. body];
+        await server.WriteAsync(message);
     }
 }
 
