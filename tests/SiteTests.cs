@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -15,9 +18,59 @@ namespace prjZalbeNo.Tests
         static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("SITE_URL") ?? "http://127.0.0.1:8080/");
         readonly HttpClient client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = Site };
 
+        static readonly string[] ThisYear =
+        {
+            "1|Fizz|Hotel|1|0|0.00", "2|Fizz|Retail|2|2|100.00", "|SUBTOTAL||3|2|66.67",
+            "1|Orchard|Hotel|1|1|100.00", "2|Orchard|Retail|2|0|0.00", "|SUBTOTAL||3|1|33.33", "|GRANDTOTAL||6|3|50.00",
+        };
+
         async Task<HttpResponseMessage> SignIn(string loginId, string password)
         {
             return await client.PostAsync("Menu.aspx", new FormUrlEncodedContent(new Dictionary<string, string> { ["LoginId"] = loginId, ["Password"] = password }));
+        }
+
+        async Task<string> OpenReport()
+        {
+            string menu = await (await SignIn("manager", "manager123")).Content.ReadAsStringAsync();
+            return await client.GetStringAsync(Regex.Match(menu, "Menu.aspx\\?Id=\\d+").Value);
+        }
+
+        // Posts the page's form back as a browser does: hidden fields, each list's selected value, then the given fields.
+        async Task<string> PostBack(string page, params (string Name, string Value)[] fields)
+        {
+            Dictionary<string, string> form = new Dictionary<string, string>();
+            foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"(\\w+)\" id=\"\\w+\" value=\"([^\"]*)\""))
+                form[hidden.Groups[1].Value] = hidden.Groups[2].Value;
+            foreach (Match select in Regex.Matches(page, "<select name=\"(\\w+)\".*?</select>", RegexOptions.Singleline))
+            {
+                Match option = Regex.Match(select.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                if (!option.Success)
+                    option = Regex.Match(select.Value, "<option value=\"([^\"]*)\"");
+                if (option.Success)
+                    form[select.Groups[1].Value] = option.Groups[1].Value;
+            }
+            foreach ((string name, string value) in fields)
+                form[name] = value;
+            return await (await client.PostAsync("YTDAvailability.aspx", new FormUrlEncodedContent(form))).Content.ReadAsStringAsync();
+        }
+
+        async Task<string> ChooseExecutive(string page)
+        {
+            return await PostBack(page, ("__EVENTTARGET", "ddlUser"), ("ddlUser", "2"));
+        }
+
+        static string[] Options(string page, string list)
+        {
+            string select = Regex.Match(page, "<select name=\"" + list + "\".*?</select>", RegexOptions.Singleline).Value;
+            return Regex.Matches(select, ">([^<]+)</option>").Select(option => option.Groups[1].Value).ToArray();
+        }
+
+        // The report's rows, each as its cells' text joined by '|'.
+        static string[] Rows(string page)
+        {
+            return Regex.Matches(page, "<tr align=right.*?</tr>")
+                .Select(row => string.Join("|", Regex.Matches(row.Value, "<td[^>]*>(?:<font[^>]*><b>)?([^<]*)").Select(cell => cell.Groups[1].Value)))
+                .ToArray();
         }
 
         [Fact]
@@ -45,16 +98,97 @@ namespace prjZalbeNo.Tests
         [Fact]
         public async Task TheMenuLinkOpensTheReportWithCaptionsAndExecutives()
         {
-            string menu = await (await SignIn("manager", "manager123")).Content.ReadAsStringAsync();
-            string link = System.Text.RegularExpressions.Regex.Match(menu, "Menu.aspx\\?Id=\\d+").Value;
-            HttpResponseMessage response = await client.GetAsync(link);
-            string page = await response.Content.ReadAsStringAsync();
-            Assert.Equal("/YTDAvailability.aspx", response.RequestMessage.RequestUri.AbsolutePath);
+            string page = await OpenReport();
             Assert.Contains("<span id=\"lblExec\">Executive</span>", page);
             Assert.Contains("<span id=\"lblBrand\">Brand</span>", page);
             Assert.Contains("<span id=\"lblCustClass\">Customer Class</span>", page);
-            Assert.Contains("<option value=\"2\">ESHA EXECUTIVE</option>", page);
-            Assert.Contains("<option value=\"1\">MEERA MANAGER</option>", page);
+            Assert.Equal(new[] { "Select Executive", "ESHA EXECUTIVE", "MEERA MANAGER" }, Options(page, "ddlUser"));
+        }
+
+        [Fact]
+        public async Task AUserWithoutTheAccessRightIsSentToTheMenu()
+        {
+            await SignIn("executive", "executive123");
+            HttpResponseMessage response = await client.GetAsync("YTDAvailability.aspx");
+            Assert.Equal("/Menu.aspx", response.RequestMessage.RequestUri.AbsolutePath);
+        }
+
+        [Fact]
+        public async Task ChoosingAnExecutiveListsTheClassesAndBrandsOfTheirOutlets()
+        {
+            string page = await ChooseExecutive(await OpenReport());
+            Assert.Equal(new[] { "All CustomerClass", "Hotel", "Retail" }, Options(page, "ddlCustClass"));
+            Assert.Equal(new[] { "All Brand", "Fizz", "Orchard" }, Options(page, "ddlBrand"));
+        }
+
+        [Fact]
+        public async Task WithADivisionOnlyBrandsOfItsItemTypeAreListed()
+        {
+            Sql("update UserMaster set DivisionId = 'D1' where LoginId = 'manager'");
+            try
+            {
+                string page = await ChooseExecutive(await OpenReport());
+                Assert.Equal(new[] { "All Brand", "Fizz" }, Options(page, "ddlBrand"));
+            }
+            finally
+            {
+                Sql("update UserMaster set DivisionId = null where LoginId = 'manager'");
+            }
+        }
+
+        static void Sql(string command)
+        {
+            string port = Environment.GetEnvironmentVariable("POSTGRES_PORT") ?? "5544";
+            Process.Start("psql", new[] { "-h", "127.0.0.1", "-p", port, "-U", "postgres", "-d", "zalbeno", "-c", command }).WaitForExit();
+        }
+
+        [Fact]
+        public async Task GeneratingWithoutAnExecutiveAsksForOne()
+        {
+            string page = await PostBack(await OpenReport(), ("__EVENTTARGET", "btnGenerate"));
+            Assert.Contains("Please select valid Executive.", page);
+            Assert.Empty(Rows(page));
+        }
+
+        [Fact]
+        public async Task GeneratingShowsTheReportAndEnablesExport()
+        {
+            string page = await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"));
+            Assert.Equal(ThisYear, Rows(page));
+            Assert.Contains("bgcolor='#78A1AB'><font color='white'><b>SUBTOTAL", page);
+            Assert.Contains("bgcolor='#78A1AB'><font color='white'><b>GRANDTOTAL", page);
+            Assert.DoesNotMatch("<input[^>]*disabled=\"disabled\"[^>]*id=\"btnExportExcel\"", page);
+        }
+
+        [Fact]
+        public async Task PreviousYearCountsLastYearsEntries()
+        {
+            string page = await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"), ("chkPrvYear", "on"));
+            Assert.Contains("2|Fizz|Retail|2|1|50.00", Rows(page));
+            Assert.Contains("|GRANDTOTAL||6|1|16.67", Rows(page));
+        }
+
+        [Fact]
+        public async Task ARecentReportShowsItsCriteriaAndRunsAgain()
+        {
+            await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"));
+            string menu = await client.GetStringAsync("Menu.aspx");
+            string link = Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value;
+            string page = await client.GetStringAsync(link);
+            Assert.Contains("<span id=\"lblRecentCriteria\"> EXECUTIVE:ESHA EXECUTIVE, PREVIOUSYEAR:False</span>", page);
+            Assert.Equal(ThisYear, Rows(page));
+        }
+
+        [Fact]
+        public async Task ExportWritesTheReportToAnExcelFileThatOpens()
+        {
+            string page = await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"));
+            page = await PostBack(page, ("__EVENTTARGET", "btnExportExcel"));
+            string file = Regex.Match(page, "window.open\\('(manager_YTDAvailability_\\d{4}\\w{3}\\d{8}\\.xls)'").Groups[1].Value;
+            string excel = await client.GetStringAsync(file);
+            Assert.Contains(">YTD Availability </FONT>", excel);
+            Assert.Contains(">, Executive ESHA EXECUTIVE</FONT>", excel);
+            Assert.Equal(ThisYear, Rows(excel));
         }
     }
 }
