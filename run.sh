@@ -14,7 +14,7 @@ sqlserver_port=1433    # the port in Web.config's ConnectionString
 psql="psql -h 127.0.0.1 -p $postgres_port -U postgres -v ON_ERROR_STOP=1 -q"
 
 missing=""
-for package in mono-fastcgi-server4 nginx-light mono-devel postgresql unixodbc odbc-postgresql; do
+for package in mono-fastcgi-server4 nginx-light mono-devel postgresql unixodbc odbc-postgresql curl; do
     dpkg -s "$package" > /dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
