@@ -108,9 +108,14 @@ namespace prjZalbeNo.Tests
         [Fact]
         public async Task AUserWithoutTheAccessRightIsSentToTheMenu()
         {
+            string page = await ChooseExecutive(await OpenReport());
             await SignIn("executive", "executive123");
             HttpResponseMessage response = await client.GetAsync("YTDAvailability.aspx");
             Assert.Equal("/Menu.aspx", response.RequestMessage.RequestUri.AbsolutePath);
+            // Posting back a form of the report does not run it for them either.
+            string menu = await PostBack(page, ("__EVENTTARGET", "btnGenerate"));
+            Assert.Contains("<h4>Recent Reports</h4>", menu);
+            Assert.DoesNotContain("DisplayRecent", menu);
         }
 
         [Fact]
@@ -119,6 +124,7 @@ namespace prjZalbeNo.Tests
             string page = await ChooseExecutive(await OpenReport());
             Assert.Equal(new[] { "All CustomerClass", "Hotel", "Retail" }, Options(page, "ddlCustClass"));
             Assert.Equal(new[] { "All Brand", "Fizz", "Orchard" }, Options(page, "ddlBrand"));
+            Assert.Equal(0, await OpenConnections());
         }
 
         [Fact]
@@ -136,10 +142,21 @@ namespace prjZalbeNo.Tests
             }
         }
 
-        static void Sql(string command)
+        static string Sql(string command)
         {
             string port = Environment.GetEnvironmentVariable("POSTGRES_PORT") ?? "5544";
-            Process.Start("psql", new[] { "-h", "127.0.0.1", "-p", port, "-U", "postgres", "-d", "zalbeno", "-c", command }).WaitForExit();
+            ProcessStartInfo psql = new ProcessStartInfo("psql", new[] { "-h", "127.0.0.1", "-p", port, "-U", "postgres", "-d", "zalbeno", "-tAc", command }) { RedirectStandardOutput = true };
+            using Process process = Process.Start(psql);
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output.Trim();
+        }
+
+        // Connections to the database besides psql's own, once those that the site closed have ended.
+        static async Task<int> OpenConnections()
+        {
+            await Task.Delay(500);
+            return int.Parse(Sql("select count(*) from pg_stat_activity where datname = 'zalbeno' and pid <> pg_backend_pid()"));
         }
 
         [Fact]
@@ -177,6 +194,45 @@ namespace prjZalbeNo.Tests
             string page = await client.GetStringAsync(link);
             Assert.Contains("<span id=\"lblRecentCriteria\"> EXECUTIVE:ESHA EXECUTIVE, PREVIOUSYEAR:False</span>", page);
             Assert.Equal(ThisYear, Rows(page));
+            Assert.Equal(0, await OpenConnections());
+        }
+
+        [Fact]
+        public async Task ARecentReportRunsAgainWithAQuoteInItsBrand()
+        {
+            Sql("update pitem set brandid = 'B''1' where brandid = 'B1'");
+            try
+            {
+                await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"), ("ddlBrand", "B'1"));
+                string menu = await client.GetStringAsync("Menu.aspx");
+                string page = await client.GetStringAsync(Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value);
+                Assert.Equal(new[] { "1|Fizz|Hotel|1|0|0.00", "2|Fizz|Retail|2|2|100.00", "|SUBTOTAL||3|2|66.67", "|GRANDTOTAL||3|2|66.67" }, Rows(page));
+            }
+            finally
+            {
+                Sql("update pitem set brandid = 'B1' where brandid = 'B''1'");
+            }
+        }
+
+        [Fact]
+        public async Task NamesWithMarkupCharactersAreShownAsText()
+        {
+            Sql("update pitem set brand = 'Fizz & Co' where brand = 'Fizz'");
+            Sql("update UserMaster set Name = 'Esha & Team' where LoginId = 'executive'");
+            try
+            {
+                string page = await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"));
+                Assert.Contains("<td align=left>Fizz &amp; Co</td>", page);
+                string menu = await client.GetStringAsync("Menu.aspx");
+                Assert.Contains(" EXECUTIVE:ESHA &amp; TEAM, PREVIOUSYEAR:False</a>", menu);
+                page = await client.GetStringAsync(Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value);
+                Assert.Contains("<span id=\"lblRecentCriteria\"> EXECUTIVE:ESHA &amp; TEAM, PREVIOUSYEAR:False</span>", page);
+            }
+            finally
+            {
+                Sql("update pitem set brand = 'Fizz' where brand = 'Fizz & Co'");
+                Sql("update UserMaster set Name = 'Esha Executive' where LoginId = 'executive'");
+            }
         }
 
         [Fact]

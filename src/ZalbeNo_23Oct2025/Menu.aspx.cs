@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Data.Odbc;
 using System.Text;
+using System.Web;
 
 namespace prjZalbeNo
 {
@@ -62,7 +63,7 @@ namespace prjZalbeNo
                 cmdRecent.Parameters.Add(new OdbcParameter("UserId", OdbcType.VarChar)).Value = (string)Session["UserId"];
                 OdbcDataReader recent = cmdRecent.ExecuteReader();
                 while (recent.Read())
-                    menu.Append("<a href=\"" + recent["Url"] + "?DisplayRecent=" + recent["ProcedureName"] + "_" + recent["Id"] + "\">" + recent["ReportName"] + " " + recent["ReportDate"] + " " + recent["criteria"] + "</a><br />");
+                    menu.Append("<a href=\"" + recent["Url"] + "?DisplayRecent=" + recent["ProcedureName"] + "_" + recent["Id"] + "\">" + recent["ReportName"] + " " + recent["ReportDate"] + " " + HttpUtility.HtmlEncode(recent["criteria"].ToString()) + "</a><br />");
                 recent.Close();
                 lblMenu.Text = menu.ToString();
             }

@@ -60,14 +60,15 @@ namespace prjZalbeNo
                 cmdUrl.Parameters.Add(new OdbcParameter("Url", OdbcType.VarChar)).Value = url.Replace("/", "");
                 if (cm.ExecuteScalar() == null && cmdUrl.ExecuteScalar() != null)
                 {
-                    Response.Redirect("Menu.aspx", false);
+                    conUrl.Close();
+                    Response.Redirect("Menu.aspx");
                     Context.ApplicationInstance.CompleteRequest();
                 }
                 conUrl.Close();
 
                 exp.WriteToLog("YTDAvailability.aspx.cs :Page Load ", "");
             }
-            catch (Exception epa)
+            catch (Exception epa) when (!(epa is System.Threading.ThreadAbortException))
             {
                 
                 if (_IsOktaLogin)
@@ -128,9 +129,10 @@ namespace prjZalbeNo
                         myReader = genObj.SearchRecentRecord(ConfigurationManager.AppSettings["ConnectionString"], Request.QueryString["DisplayRecent"].ToString().Substring(Request.QueryString["DisplayRecent"].ToString().LastIndexOf('_') + 1));
                         while (myReader.Read())
                         {
-                            lblRecentCriteria.Text = myReader["criteria"].ToString();
+                            lblRecentCriteria.Text = HttpUtility.HtmlEncode(myReader["criteria"].ToString());
                             RecentReportParameter = myReader["parameter"].ToString();
                         }
+                        myReader.Close();
                         btnGenerate_Click(sender, e);
                     }
 
@@ -166,8 +168,14 @@ namespace prjZalbeNo
                     OdbcDataAdapter da = new OdbcDataAdapter();
                     if (RecentReportParameter != "")
                     {
-                        strSql = "EXEC prYTDAvailability " + RecentReportParameter;
+                        String[] recentParameters = RecentReportParameter.Substring(1, RecentReportParameter.Length - 2).Split(new String[] { "','" }, StringSplitOptions.None);
+                        strSql = "EXEC prYTDAvailability @UserId = ?,@DivisionId = ?,@BrandId = ?,@CustClassId = ?, @PreviousYear = ?";
                         da = new OdbcDataAdapter(strSql, conn);
+                        for (int index = 0; index < 4; index++)
+                        {
+                            da.SelectCommand.Parameters.Add(new OdbcParameter("?", OdbcType.VarChar)).Value = recentParameters[index];
+                        }
+                        da.SelectCommand.Parameters.Add(new OdbcParameter("PreviousYear", OdbcType.Bit)).Value = Convert.ToBoolean(recentParameters[4]) ? 1 : 0;
                     }
                     else if (ddlUser.SelectedItem.ToString() != "Select Executive")
                     {
@@ -369,7 +377,7 @@ namespace prjZalbeNo
                                             strData.Append("<td align=right bgcolor='#78A1AB'><font color='white'><b>" + oDS.Tables[intTables].Rows[intRows][iCol].ToString() + "</b></font></td>");
 
                                         else
-                                            strData.Append("<td align=left  bgcolor='#78A1AB'><font color='white'><b>" + oDS.Tables[intTables].Rows[intRows][iCol].ToString() + "</b></font></td>");
+                                            strData.Append("<td align=left  bgcolor='#78A1AB'><font color='white'><b>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString()) + "</b></font></td>");
                                     }
                                     else
                                         if (isNumeric)
@@ -378,17 +386,17 @@ namespace prjZalbeNo
                                             if (oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") >= 0)
                                     {
                                         if (oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") != 14 && oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") != 15)
-                                            strData.Append("<td align=left>" + oDS.Tables[intTables].Rows[intRows][iCol].ToString().Substring(oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") + 1) + "</td>");
+                                            strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().Substring(oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") + 1)) + "</td>");
                                         else
-                                            strData.Append("<td align=left>" + oDS.Tables[intTables].Rows[intRows][iCol].ToString().ToString() + "</td>");
+                                            strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().ToString()) + "</td>");
                                     }
                                     else
                                         if (oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf("}") >= 0)
                                     {
-                                        strData.Append("<td align=left>" + oDS.Tables[intTables].Rows[intRows][iCol].ToString().Substring(oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf("}") + 1) + "</td>");
+                                        strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().Substring(oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf("}") + 1)) + "</td>");
                                     }
                                     else
-                                        strData.Append("<td align=left>" + oDS.Tables[intTables].Rows[intRows][iCol].ToString().ToString() + "</td>");
+                                        strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().ToString()) + "</td>");
                                 }
                             }
 
@@ -571,6 +579,7 @@ namespace prjZalbeNo
             ddlBrand.DataValueField = "brandid";
             ddlBrand.DataBind();
             ddlBrand.Items.Insert(0, "All Brand");
+            conn.Close();
         }
     }
 }
