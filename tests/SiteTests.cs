@@ -65,6 +65,12 @@ namespace prjZalbeNo.Tests
             return Regex.Matches(select, ">([^<]+)</option>").Select(option => option.Groups[1].Value).ToArray();
         }
 
+        // The link of the newest recent report in the menu.
+        static string NewestRecentReport(string menu)
+        {
+            return Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value;
+        }
+
         // The report's rows, each as its cells' text joined by '|'.
         static string[] Rows(string page)
         {
@@ -190,8 +196,7 @@ namespace prjZalbeNo.Tests
         {
             await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"));
             string menu = await client.GetStringAsync("Menu.aspx");
-            string link = Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value;
-            string page = await client.GetStringAsync(link);
+            string page = await client.GetStringAsync(NewestRecentReport(menu));
             Assert.Contains("<span id=\"lblRecentCriteria\"> EXECUTIVE:ESHA EXECUTIVE, PREVIOUSYEAR:False</span>", page);
             Assert.Equal(ThisYear, Rows(page));
             Assert.Equal(0, await OpenConnections());
@@ -205,7 +210,7 @@ namespace prjZalbeNo.Tests
             {
                 await PostBack(await ChooseExecutive(await OpenReport()), ("__EVENTTARGET", "btnGenerate"), ("ddlBrand", "B'1"));
                 string menu = await client.GetStringAsync("Menu.aspx");
-                string page = await client.GetStringAsync(Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value);
+                string page = await client.GetStringAsync(NewestRecentReport(menu));
                 Assert.Equal(new[] { "1|Fizz|Hotel|1|0|0.00", "2|Fizz|Retail|2|2|100.00", "|SUBTOTAL||3|2|66.67", "|GRANDTOTAL||3|2|66.67" }, Rows(page));
             }
             finally
@@ -225,7 +230,7 @@ namespace prjZalbeNo.Tests
                 Assert.Contains("<td align=left>Fizz &amp; Co</td>", page);
                 string menu = await client.GetStringAsync("Menu.aspx");
                 Assert.Contains(" EXECUTIVE:ESHA &amp; TEAM, PREVIOUSYEAR:False</a>", menu);
-                page = await client.GetStringAsync(Regex.Match(menu, "YTDAvailability.aspx\\?DisplayRecent=prYTDAvailability_Reports_\\d+").Value);
+                page = await client.GetStringAsync(NewestRecentReport(menu));
                 Assert.Contains("<span id=\"lblRecentCriteria\"> EXECUTIVE:ESHA &amp; TEAM, PREVIOUSYEAR:False</span>", page);
             }
             finally

@@ -61,8 +61,9 @@ namespace prjZalbeNo
                 if (cm.ExecuteScalar() == null && cmdUrl.ExecuteScalar() != null)
                 {
                     conUrl.Close();
-                    Response.Redirect("Menu.aspx");
+                    Response.Redirect("Menu.aspx", false);
                     Context.ApplicationInstance.CompleteRequest();
+                    Response.End();
                 }
                 conUrl.Close();
 
