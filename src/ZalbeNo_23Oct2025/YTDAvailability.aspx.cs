@@ -82,9 +82,9 @@ namespace prjZalbeNo
            try
             {
 
-                btnGenerate.Attributes.Add("onclick", "this.disabled=true;" + ClientScript.GetPostBackEventReference(btnGenerate, "").ToString());
+                btnGenerate.Attributes.Add("onclick", "this.disabled=true;" + ClientScript.GetPostBackEventReference(btnGenerate, ""));
 
-                btnExportExcel.Attributes.Add("onclick", "this.disabled=true;" + ClientScript.GetPostBackEventReference(btnExportExcel, "").ToString());
+                btnExportExcel.Attributes.Add("onclick", "this.disabled=true;" + ClientScript.GetPostBackEventReference(btnExportExcel, ""));
 
                 DateTime mydate = System.DateTime.Today;
                 exp.WriteToLog("YTDAvailability.aspx.cs :Page_Load ", mydate.ToString());
@@ -123,11 +123,11 @@ namespace prjZalbeNo
                     ddlUser.DataBind();
                     ddlUser.Items.Insert(0, "Select Executive");
 
-                    if (Request.QueryString["DisplayRecent"] != null && Request.QueryString["DisplayRecent"].ToString() != "")
+                    if (Request.QueryString["DisplayRecent"] != null && Request.QueryString["DisplayRecent"] != "")
                     {
 
                         OdbcDataReader myReader;
-                        myReader = genObj.SearchRecentRecord(ConfigurationManager.AppSettings["ConnectionString"], Request.QueryString["DisplayRecent"].ToString().Substring(Request.QueryString["DisplayRecent"].ToString().LastIndexOf('_') + 1));
+                        myReader = genObj.SearchRecentRecord(ConfigurationManager.AppSettings["ConnectionString"], Request.QueryString["DisplayRecent"].Substring(Request.QueryString["DisplayRecent"].LastIndexOf('_') + 1));
                         while (myReader.Read())
                         {
                             lblRecentCriteria.Text = HttpUtility.HtmlEncode(myReader["criteria"].ToString());
@@ -185,17 +185,17 @@ namespace prjZalbeNo
 
                         if (ddlUser.SelectedIndex > 0)
                         {
-                            UserId = ddlUser.SelectedValue.ToString();
+                            UserId = ddlUser.SelectedValue;
                             execStmtCriteria += " EXECUTIVE:" + ddlUser.SelectedItem.ToString();
                         }
                         if (ddlBrand.SelectedIndex > 0)
                         {
-                            brandID = ddlBrand.SelectedValue.ToString();
+                            brandID = ddlBrand.SelectedValue;
                             execStmtCriteria += ", BRAND:" + ddlBrand.SelectedItem.ToString();
                         }
                         if (ddlCustClass.SelectedIndex > 0)
                         {
-                            custClassId = ddlCustClass.SelectedValue.ToString();
+                            custClassId = ddlCustClass.SelectedValue;
                             execStmtCriteria += ", CUSTOMERCLASS:" + ddlCustClass.SelectedItem.ToString();
                         }
 
@@ -306,7 +306,7 @@ namespace prjZalbeNo
 
                         for (int iCol = 0; iCol <= oDS.Tables[intTables].Columns.Count - 1; iCol++)
                         {
-                            string cname = oDS.Tables[intTables].Columns[iCol].ColumnName.ToString();
+                            string cname = oDS.Tables[intTables].Columns[iCol].ColumnName;
                             int isIndx = 0;
                             if (!cname.Contains("-"))
                             {
@@ -319,8 +319,7 @@ namespace prjZalbeNo
                                         if (cname.Contains("~"))
                                         {
                                             isIndx = cname.IndexOf("~");
-                                            string invampcname = cname.Substring(isIndx + 1);
-                                            cname = invampcname;
+                                            cname = cname.Substring(isIndx + 1);
                                             exp.WriteToLog("YTDAvailability.aspx.cs : ", cname);
                                         }
                                     }
@@ -332,7 +331,7 @@ namespace prjZalbeNo
                                 if (isColumnHeader)
                                 {
 
-                                    string isChk = oDS.Tables[intTables].Columns[iCol].ColumnName.ToString();
+                                    string isChk = oDS.Tables[intTables].Columns[iCol].ColumnName;
                                     if (isChk.IndexOf(":") >= 0)
                                     {
                                         if (isChk.IndexOf("}") >= 0)
@@ -342,7 +341,7 @@ namespace prjZalbeNo
                                     }
                                     else
                                     {
-                                        strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + isChk.ToString() + " </td>");
+                                        strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + isChk + " </td>");
                                     }
                                 }
                             }
@@ -350,7 +349,7 @@ namespace prjZalbeNo
                             {
                                 if (isColumnHeader && oDS.Tables[intTables].Columns[iCol].ColumnName != "SL")
                                 {
-                                    strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + oDS.Tables[intTables].Columns[iCol].ColumnName.ToString() + " </td>");
+                                    strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + oDS.Tables[intTables].Columns[iCol].ColumnName + " </td>");
                                 }
                             }
                         }
@@ -389,7 +388,7 @@ namespace prjZalbeNo
                                         if (oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") != 14 && oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") != 15)
                                             strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().Substring(oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf(":") + 1)) + "</td>");
                                         else
-                                            strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().ToString()) + "</td>");
+                                            strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString()) + "</td>");
                                     }
                                     else
                                         if (oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf("}") >= 0)
@@ -397,7 +396,7 @@ namespace prjZalbeNo
                                         strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().Substring(oDS.Tables[intTables].Rows[intRows][iCol].ToString().IndexOf("}") + 1)) + "</td>");
                                     }
                                     else
-                                        strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString().ToString()) + "</td>");
+                                        strData.Append("<td align=left>" + HttpUtility.HtmlEncode(oDS.Tables[intTables].Rows[intRows][iCol].ToString()) + "</td>");
                                 }
                             }
 
@@ -528,7 +527,7 @@ namespace prjZalbeNo
             DataSet ds = new DataSet();
             UserId = "";
             if (ddlUser.SelectedIndex > 0)
-                UserId = ddlUser.SelectedValue.ToString();
+                UserId = ddlUser.SelectedValue;
             else
                 UserId = (string)Session["UserId"];
 
