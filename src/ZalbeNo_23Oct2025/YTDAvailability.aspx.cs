@@ -25,7 +25,7 @@ namespace prjZalbeNo
         OdbcCommand cmdUrl;
         OdbcCommand cm;
         DataSet ds = new DataSet();
-        String abc = "";
+        String reportHtml = "";
         GenClass genObj = new GenClass();
         Export exp = new Export();
         string colGroup = "";
@@ -236,9 +236,9 @@ namespace prjZalbeNo
                         da.Fill(ds);
 
                         Session["ds"] = ds;
-                        abc = Export_To_Excel((String)Session["CompName"], "", "", "", "", ds, true, true);
+                        reportHtml = Export_To_Excel((String)Session["CompName"], "", "", "", "", ds, true, true);
 
-                        Label1.Text = abc;
+                        Label1.Text = reportHtml;
 
                         btnExportExcel.Enabled = true;
 
@@ -307,7 +307,7 @@ namespace prjZalbeNo
                         for (int iCol = 0; iCol <= oDS.Tables[intTables].Columns.Count - 1; iCol++)
                         {
                             string cname = oDS.Tables[intTables].Columns[iCol].ColumnName;
-                            int isIndx = 0;
+                            int tildeIndex = 0;
                             if (!cname.Contains("-"))
                             {
                                 if (colGroup != null)
@@ -318,8 +318,8 @@ namespace prjZalbeNo
                                         exp.WriteToLog("YTDAvailability.aspx.cs : ", "Export_To_Excel");
                                         if (cname.Contains("~"))
                                         {
-                                            isIndx = cname.IndexOf("~");
-                                            cname = cname.Substring(isIndx + 1);
+                                            tildeIndex = cname.IndexOf("~");
+                                            cname = cname.Substring(tildeIndex + 1);
                                             exp.WriteToLog("YTDAvailability.aspx.cs : ", cname);
                                         }
                                     }
@@ -331,17 +331,17 @@ namespace prjZalbeNo
                                 if (isColumnHeader)
                                 {
 
-                                    string isChk = oDS.Tables[intTables].Columns[iCol].ColumnName;
-                                    if (isChk.IndexOf(":") >= 0)
+                                    string columnHeader = oDS.Tables[intTables].Columns[iCol].ColumnName;
+                                    if (columnHeader.IndexOf(":") >= 0)
                                     {
-                                        if (isChk.IndexOf("}") >= 0)
-                                            strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + isChk.Substring(isChk.IndexOf("}") + 1) + " </td>");
+                                        if (columnHeader.IndexOf("}") >= 0)
+                                            strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + columnHeader.Substring(columnHeader.IndexOf("}") + 1) + " </td>");
                                         else
-                                            strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + isChk.Substring(isChk.IndexOf(":") + 1) + " </td>");
+                                            strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + columnHeader.Substring(columnHeader.IndexOf(":") + 1) + " </td>");
                                     }
                                     else
                                     {
-                                        strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + isChk + " </td>");
+                                        strData.Append("<td width ='30px' style=\"font-family:Verdana, Arial, Helvetica, sans-serif;font-size:10pt;align=right;\"> " + columnHeader + " </td>");
                                     }
                                 }
                             }
@@ -459,7 +459,7 @@ namespace prjZalbeNo
         protected void btnExportExcel_Click(object sender, EventArgs e)
         {
             string sPath = String.Empty;
-            string sUrl = String.Empty;
+            string sPhysicalPath = String.Empty;
             string ext = String.Empty;
 
             Session["ErrorLocation"] = "Error in YTDAvailability.aspx.cs :btnExportExcel_Click";
@@ -482,19 +482,19 @@ namespace prjZalbeNo
                 if (ddlCustClass.SelectedIndex > 0)
                     tempString = tempString + ", " + lblCustClass.Text + " " + ddlCustClass.SelectedItem.ToString();
 
-                abc = string.Empty;
+                reportHtml = string.Empty;
                
-                abc = Export_To_Excel((String)Session["CompName"], "YTD Availability ", tempString, "", "", (DataSet)Session["ds"], true, true);
+                reportHtml = Export_To_Excel((String)Session["CompName"], "YTD Availability ", tempString, "", "", (DataSet)Session["ds"], true, true);
                 Session["ErrorPosition"] = "After calling btnExcel_Click()";
-                sUrl = Server.MapPath(sPath);
-                exp.AddExcelObject(sUrl, abc, ext);
+                sPhysicalPath = Server.MapPath(sPath);
+                exp.AddExcelObject(sPhysicalPath, reportHtml, ext);
                 
 
-                String url = "<script language=JavaScript>window.open('" + sPath + "', 'YTD Availability','width=1010,height=710,top=0,left=0,toolbar=yes,scrollbars=yes,menubar=yes,location=center,resizable=yes,status=yes');</script>";
+                String script = "<script language=JavaScript>window.open('" + sPath + "', 'YTD Availability','width=1010,height=710,top=0,left=0,toolbar=yes,scrollbars=yes,menubar=yes,location=center,resizable=yes,status=yes');</script>";
 
                 if (!(ClientScript.IsStartupScriptRegistered("clientScript")))
                 {
-                    ClientScript.RegisterStartupScript(GetType(), "clientScript", url);
+                    ClientScript.RegisterStartupScript(GetType(), "clientScript", script);
                 }
             }
 
@@ -506,15 +506,15 @@ namespace prjZalbeNo
 
         }
 
-        private Boolean IsNumeric(string NDays)
+        private Boolean IsNumeric(string value)
         {
             Boolean isNumeric;
             int num;
-            isNumeric = int.TryParse(NDays, out num);
+            isNumeric = int.TryParse(value, out num);
             if (!isNumeric)
             {
                 double num2;
-                isNumeric = double.TryParse(NDays, out num2);
+                isNumeric = double.TryParse(value, out num2);
             }
             return isNumeric;
         }
